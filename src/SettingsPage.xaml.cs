@@ -14,6 +14,7 @@ namespace CameraBurst
         public SettingsPage()
         {
             InitializeComponent();
+            DataContext = Settings.Current;
 
             // The full version has no use for the Buy option, so its panel is removed from the
             // list.
