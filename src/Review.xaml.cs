@@ -106,7 +106,7 @@ namespace CameraBurst
                     {
                         // A file that fails to delete is ignored, so the entry is still dropped
                         // from the burst.
-                        isolatedStorage.DeleteFile(current.FolderName + "\\" + current.Images[i].FileName);
+                        isolatedStorage.DeleteFile(current.Images[i].FileName);
                     }
                     catch { }
                     current.Images.RemoveAt(i);

@@ -32,7 +32,7 @@ namespace PhoneHost
             output = TextWriter.Synchronized(screen ?? Console.Out);
             running = true;
             failed = false;
-            var ui = new Thread(() => Dispatcher.UI.Run(() => running));
+            var ui = new Thread(() => Dispatcher.UI.Run(() => running)) { IsBackground = true };
             ui.Start();
             Dispatcher.UI.BeginInvoke(() =>
             {
@@ -147,11 +147,7 @@ namespace PhoneHost
             if (e is Image { Source: BitmapSource bitmap }) yield return $"{bitmap.PixelWidth}x{bitmap.PixelHeight}";
             if (e is Slider slider) yield return $"{Name(e)}: {slider.Value}";
             if (e is Rectangle) yield return $"{Name(e)}: margin {e.Margin}";
-            if (e is Canvas { Background: VideoBrush brush })
-            {
-                var t = brush.RelativeTransform as CompositeTransform ?? new CompositeTransform();
-                yield return $"{Name(brush)}: rotation {t.Rotation}, scale {t.ScaleX} x {t.ScaleY}";
-            }
+            if (e is Canvas { Background: VideoBrush { RelativeTransform: CompositeTransform t } brush }) yield return $"{Name(brush)}: rotation {t.Rotation}, scale {t.ScaleX} x {t.ScaleY}";
             if (e is ListBox list)
             {
                 int i = 0;
