@@ -16,8 +16,6 @@ namespace System.Windows.Controls
 
     public class StackPanel : Panel { }
 
-    public class Grid : Panel { }
-
     public class Canvas : Panel
     {
         public Media.Brush Background { get; set; }
@@ -39,7 +37,7 @@ namespace System.Windows.Controls
         public DependencyObject LoadContent() => Windows.Xaml.Build(Xaml);
     }
 
-    public enum SelectionMode { Single, Multiple, Extended }
+    public enum SelectionMode { Single, Multiple }
 
     public class SelectionChangedEventArgs(IList removedItems, IList addedItems) : EventArgs
     {

@@ -9,7 +9,7 @@ using StbImageSharp;
 
 namespace Microsoft.Devices
 {
-    public enum CameraType { Primary, FrontFacing }
+    public enum CameraType { Primary }
 
     public class CameraOperationCompletedEventArgs : EventArgs { }
 

@@ -60,17 +60,15 @@ namespace System.Windows.Threading
 
 namespace System.Windows.Navigation
 {
-    public class NavigationEventArgs(Uri uri, object content) : EventArgs
+    public class NavigationEventArgs(Uri uri) : EventArgs
     {
         public Uri Uri { get; } = uri;
-        public object Content { get; } = content;
     }
 
     public class NavigatingCancelEventArgs : EventArgs { }
 
-    public class NavigationFailedEventArgs(Uri uri, Exception exception) : EventArgs
+    public class NavigationFailedEventArgs(Exception exception) : EventArgs
     {
-        public Uri Uri { get; } = uri;
         public Exception Exception { get; } = exception;
     }
 
@@ -119,7 +117,7 @@ namespace System.Windows.Navigation
             var type = Xaml.ClassOf(parts[0]);
             if (type == null)
             {
-                frame.Failed(new NavigationFailedEventArgs(uri, new InvalidOperationException("No XAML was found at " + uri)));
+                frame.Failed(new NavigationFailedEventArgs(new InvalidOperationException("No XAML was found at " + uri)));
                 return;
             }
             var old = frame.Content as PhoneApplicationPage;
@@ -137,8 +135,8 @@ namespace System.Windows.Navigation
             };
             frame.Content = page;
             current = uri;
-            frame.Done(new NavigationEventArgs(uri, page));
-            page.OnNavigatedTo(new NavigationEventArgs(uri, page));
+            frame.Done(new NavigationEventArgs(uri));
+            page.OnNavigatedTo(new NavigationEventArgs(uri));
             Host.Show();
         }
     }
@@ -146,9 +144,9 @@ namespace System.Windows.Navigation
 
 namespace Microsoft.Phone.Controls
 {
-    public enum PageOrientation { None = 0, Portrait = 1, Landscape = 2, LandscapeLeft = 18, LandscapeRight = 34 }
+    public enum PageOrientation { Portrait = 1, LandscapeLeft = 18, LandscapeRight = 34 }
 
-    public enum SupportedPageOrientation { Portrait = 1, Landscape = 2, PortraitOrLandscape = 3 }
+    public enum SupportedPageOrientation { Portrait = 1, PortraitOrLandscape = 3 }
 
     public class OrientationChangedEventArgs(PageOrientation orientation) : EventArgs
     {

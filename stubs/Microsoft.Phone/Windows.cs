@@ -120,7 +120,7 @@ namespace System.Windows
 
     public enum MessageBoxButton { OK, OKCancel }
 
-    public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2 }
+    public enum MessageBoxResult { OK = 1, Cancel = 2 }
 
     public static class MessageBox
     {
