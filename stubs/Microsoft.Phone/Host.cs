@@ -116,7 +116,7 @@ namespace PhoneHost
 
         internal static void Crash(Exception e)
         {
-            if (Application.Current.Handle(new ApplicationUnhandledExceptionEventArgs(e))) return;
+            if (Application.Current.Handle(new ApplicationUnhandledExceptionEventArgs())) return;
             Print("Unhandled exception: " + e);
             failed = true;
             running = false;

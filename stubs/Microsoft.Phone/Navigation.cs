@@ -60,17 +60,11 @@ namespace System.Windows.Threading
 
 namespace System.Windows.Navigation
 {
-    public class NavigationEventArgs(Uri uri) : EventArgs
-    {
-        public Uri Uri { get; } = uri;
-    }
+    public class NavigationEventArgs : EventArgs { }
 
     public class NavigatingCancelEventArgs : EventArgs { }
 
-    public class NavigationFailedEventArgs(Exception exception) : EventArgs
-    {
-        public Exception Exception { get; } = exception;
-    }
+    public class NavigationFailedEventArgs : EventArgs { }
 
     public class NavigationContext
     {
@@ -117,7 +111,7 @@ namespace System.Windows.Navigation
             var type = Xaml.ClassOf(parts[0]);
             if (type == null)
             {
-                frame.Failed(new NavigationFailedEventArgs(new InvalidOperationException("No XAML was found at " + uri)));
+                frame.Failed(new NavigationFailedEventArgs());
                 return;
             }
             var old = frame.Content as PhoneApplicationPage;
@@ -135,8 +129,8 @@ namespace System.Windows.Navigation
             };
             frame.Content = page;
             current = uri;
-            frame.Done(new NavigationEventArgs(uri));
-            page.OnNavigatedTo(new NavigationEventArgs(uri));
+            frame.Done(new NavigationEventArgs());
+            page.OnNavigatedTo(new NavigationEventArgs());
             Host.Show();
         }
     }

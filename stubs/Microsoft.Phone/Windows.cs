@@ -15,9 +15,8 @@ namespace System.Windows
 
     public class ApplicationServiceContext { }
 
-    public class ApplicationUnhandledExceptionEventArgs(Exception e) : EventArgs
+    public class ApplicationUnhandledExceptionEventArgs : EventArgs
     {
-        public Exception ExceptionObject { get; } = e;
         public bool Handled { get; set; }
     }
 
@@ -118,14 +117,14 @@ namespace System.Windows
         }
     }
 
-    public enum MessageBoxButton { OK, OKCancel }
+    public enum MessageBoxButton { OKCancel = 1 }
 
     public enum MessageBoxResult { OK = 1, Cancel = 2 }
 
     public static class MessageBox
     {
         public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button) =>
-            Host.Ask(caption, messageBoxText) || button == MessageBoxButton.OK ? MessageBoxResult.OK : MessageBoxResult.Cancel;
+            Host.Ask(caption, messageBoxText) ? MessageBoxResult.OK : MessageBoxResult.Cancel;
     }
 }
 
