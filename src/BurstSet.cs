@@ -49,18 +49,19 @@ namespace CameraBurst
 
             foreach (BurstImage image in Images)
             {
-                Stream tempJPEG = iStore.OpenFile(image.FileName, FileMode.Open);
-                // The library name is the stored path with backslashes turned into dashes.
-                library.SavePictureToCameraRoll(image.FileName.Replace("\\", "-"), tempJPEG);
-                tempJPEG.Close();
+                using (Stream tempJPEG = iStore.OpenFile(image.FileName, FileMode.Open))
+                {
+                    // The library name is the stored path with backslashes turned into dashes.
+                    library.SavePictureToCameraRoll(image.FileName.Replace("\\", "-"), tempJPEG);
+                }
             }
 
 
         }
 
         /// <summary>
-        /// The first file that fails to delete stops the loop silently. The burst is still always
-        /// removed from the settings list, but the caller must persist that.
+        /// A file that fails to delete is skipped silently and the others are still deleted. The
+        /// burst is always removed from the settings list, but the caller must persist that.
         /// </summary>
         public void Delete()
         {
@@ -70,7 +71,11 @@ namespace CameraBurst
 
                 foreach (BurstImage image in Images)
                 {
-                    iStore.DeleteFile(image.FileName);
+                    try
+                    {
+                        iStore.DeleteFile(image.FileName);
+                    }
+                    catch { }
                 }
             }
             catch { }

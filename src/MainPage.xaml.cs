@@ -180,7 +180,11 @@ namespace CameraBurst
             this.Dispatcher.BeginInvoke(() =>
             {
                 // Buttons stay disabled until the burst is written, which blocks a second
-                // overlapping burst from the app bar.
+                // overlapping burst from the app bar; the shutter key and a completed focus find
+                // the capture button disabled and start none either.
+                if (!((ApplicationBarIconButton)ApplicationBar.Buttons[0]).IsEnabled)
+                    return;
+
                 foreach (ApplicationBarIconButton b in ApplicationBar.Buttons)
                 {
                     b.IsEnabled = false;
@@ -307,12 +311,14 @@ namespace CameraBurst
                         try
                         {
                             stream = appDir.CreateFile(image.FileName);
-                            // Saves at quality 90; a failure for one image is swallowed and the
-                            // others are still written.
+                            // Saves at quality 90; an image that fails is dropped from the burst
+                            // and the others are still written.
                             writeableBitmap.SaveJpeg(stream, writeableBitmap.PixelWidth, writeableBitmap.PixelHeight, 0, 90);
                         }
                         catch (Exception)
                         {
+                            Settings.Current.LastBurstSet.Images.RemoveAt(i);
+                            i--;
                         }
                         finally
                         {
@@ -320,6 +326,8 @@ namespace CameraBurst
                                 stream.Close();
                         }
                     }
+
+                    appDir.Dispose();
 
                     // Persists the new set in Settings.xml only after its JPEG files exist.
                     Settings.Current.SaveToStorage();
@@ -337,10 +345,18 @@ namespace CameraBurst
             catch (Exception ex)
             {
                 // Errors from the capture thread are shown on the page, because an exception on
-                // this thread would not reach the UI.
+                // this thread would not reach the UI. The unfinished burst is dropped and the
+                // buttons come back.
                 this.Dispatcher.BeginInvoke(() =>
                     {
                         txtDebug.Text = ex.Message;
+
+                        Settings.Current.LastBurstSet.Delete();
+
+                        foreach (ApplicationBarIconButton b in ApplicationBar.Buttons)
+                        {
+                            b.IsEnabled = true;
+                        }
                     });
             }
 

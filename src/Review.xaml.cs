@@ -59,14 +59,16 @@ namespace CameraBurst
 
             Done();
 
-            this.NavigationService.GoBack();
+            // Done has gone back already if it removed the whole burst.
+            if (current.Images.Count > 0)
+                this.NavigationService.GoBack();
 
         }
 
         private void Save_Click(object sender, EventArgs e)
         {
             // In the trial, saving to the library is offered as a purchase instead. The page still
-            // navigates back afterwards.
+            // navigates back afterwards, unless Done has gone back already with the whole burst.
             if (MainPage.IsTrial)
             {
                 if (MessageBox.Show("Buy Camera Burst to save taken bursts to your pictures library.", "Buy", MessageBoxButton.OKCancel) == MessageBoxResult.OK)
@@ -85,7 +87,8 @@ namespace CameraBurst
                 Settings.Current.SaveToStorage();
             }
 
-            this.NavigationService.GoBack();
+            if (current.Images.Count > 0)
+                this.NavigationService.GoBack();
         }
         /// <summary>
         /// Removes every shot whose Delete flag is Visible, both its file and its list entry.

@@ -113,6 +113,8 @@ namespace CameraBurst
                         store.Dispose();
                     }
                 }
+                else
+                    store.Dispose();
             }
             catch
             {
@@ -124,15 +126,16 @@ namespace CameraBurst
 
         public void DeleteAllHistory()
         {
-            // This loop ends only if BurstSet.Delete removes the set from BurstSets; an exception
-            // is swallowed before that happens.
-            while (BurstSets.Count > 0)
+            // BurstSet.Delete removes the set from BurstSets; a set whose Delete throws is
+            // stepped over and stays.
+            int i = 0;
+            while (BurstSets.Count > i)
             {
                 try
                 {
-                    BurstSets[0].Delete();
+                    BurstSets[i].Delete();
                 }
-                catch { }
+                catch { i++; }
             }
 
             this.SaveToStorage();
@@ -140,16 +143,17 @@ namespace CameraBurst
 
         public void SaveAll()
         {
-            while (BurstSets.Count > 0)
+            int i = 0;
+            while (BurstSets.Count > i)
             {
                 try
                 {
                     // Each set is saved and then removed from history, so the head of the list
-                    // moves on each pass.
-                    BurstSets[0].Save();
-                    BurstSets[0].Delete();
+                    // moves on each pass; a set that fails to save is stepped over and stays.
+                    BurstSets[i].Save();
+                    BurstSets[i].Delete();
                 }
-                catch { }
+                catch { i++; }
             }
 
             this.SaveToStorage();

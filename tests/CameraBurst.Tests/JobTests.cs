@@ -111,7 +111,8 @@ public class JobTests
     [Fact]
     public void FocusShootsWhenCompleteAndReleaseCancels()
     {
-        var screen = Run("tap viewfinderCanvas 100 200", On<Review>(), "back", "shutter half", On<Review>(), "back",
+        // A full press during the burst that the focus started shoots no second burst.
+        var screen = Run("tap viewfinderCanvas 100 200", On<Review>(), "back", "shutter half", "wait 0.6", "shutter full", On<Review>(), "back",
             "shutter half", "shutter release", "wait 1");
 
         Assert.Contains("focusRect: margin 25,125,175,275", screen);
@@ -197,6 +198,11 @@ public class JobTests
         Assert.Equal(["01-00.jpg", "01-01.jpg", "01-02.jpg", "01-03.jpg", "01-04.jpg", "02-01.jpg", "02-02.jpg", "02-03.jpg", "02-04.jpg"], names);
         Assert.Empty(Settings.Current.BurstSets);
         Assert.False(Stored("01\\00.jpg") || Stored("02\\01.jpg"));
+
+        // With the library unavailable the burst stays in history, and the app goes on.
+        Environment.SetEnvironmentVariable("CAMERA_ROLL", Path.Combine(roll, "01-00.jpg"));
+        Assert.True(Task.Run(() => Run("tap capture", On<Review>(), "back", "tap history", "tap save all", "ok", On<MainPage>())).Wait(20000));
+        Assert.Equal(["03"], Settings.Current.BurstSets.Select(s => s.FolderName));
     }
 
     [Fact]
@@ -259,6 +265,8 @@ public class JobTests
         using (var file = File.Create(Path.Combine(frames, "02.jpg"))) new WriteableBitmap(80, 60).SaveJpeg(file, 80, 60, 0, 90);
         Environment.SetEnvironmentVariable("VIEWFINDER", frames);
 
-        Assert.Contains("The frame is 80x60, not the preview's 160x120.", Run("tap capture", "wait 1.5"));
+        var screen = Run("tap capture", "wait 1.5");
+        Assert.Contains("The frame is 80x60, not the preview's 160x120.\n  app bar: [capture] [history]", screen);
+        Assert.Empty(Settings.Current.BurstSets);
     }
 }
