@@ -19,13 +19,13 @@ namespace CameraBurst
             {
                 // Derived from the delay between shots: with 333 ms, 1000/333 rounds to 3.0 shots
                 // per second. A delay of zero gives infinity.
-                return Math.Round(1000.0 / (double)DurationBetweenShots, 1);
+                return Math.Round(1000.0 / DurationBetweenShots, 1);
             }
             set 
             { 
                 // Truncates toward zero: 3 shots per second stores 333 ms, and 0 gives int
                 // overflow behaviour from an infinite double.
-                DurationBetweenShots = (int)((double)1000 / value); 
+                DurationBetweenShots = (int)(1000 / value); 
             }
         }
         public int DurationBetweenShots { get; set; }
