@@ -69,36 +69,36 @@ namespace PhoneHost
         }
 
         // Finds what the command reaches, then hands back the call into the app.
-        static Action Parse(string[] w, string rest)
+        static Action Parse(string[] words, string rest)
         {
             var page = Page;
-            switch (w[0])
+            switch (words[0])
             {
                 case "tap":
                     var item = Bar(page).FirstOrDefault(b => b.Text == rest);
                     if (item != null) return item.IsEnabled ? item.RaiseClick : () => Print(rest + " is disabled");
-                    var element = (FrameworkElement)page.FindName(w[1]) ?? throw new ArgumentException("no button or element " + rest);
-                    var at = w.Length > 3 ? new Point(Number(w[2]), Number(w[3])) : new Point(element.ActualWidth / 2, element.ActualHeight / 2);
+                    var element = (FrameworkElement)page.FindName(words[1]) ?? throw new ArgumentException("no button or element " + rest);
+                    var at = words.Length > 3 ? new Point(Number(words[2]), Number(words[3])) : new Point(element.ActualWidth / 2, element.ActualHeight / 2);
                     return () => element.RaiseTap(new GestureEventArgs(at));
                 case "select":
-                    var list = (ListBox)page.FindName(w[1]);
-                    var selected = list.Items[int.Parse(w[2])];
+                    var list = (ListBox)page.FindName(words[1]);
+                    var selected = list.Items[int.Parse(words[2])];
                     return () => list.Select(selected);
                 case "set":
-                    var slider = (Slider)page.FindName(w[1]);
-                    return () => slider.Value = Number(w[2]);
+                    var slider = (Slider)page.FindName(words[1]);
+                    return () => slider.Value = Number(words[2]);
                 case "back":
                     return page.NavigationService.CanGoBack ? page.NavigationService.GoBack : Close;
                 case "shutter":
-                    return () => CameraButtons.Raise(w[1]);
+                    return () => CameraButtons.Raise(words[1]);
                 case "turn":
-                    var o = Enum.Parse<PageOrientation>(w[1], true);
-                    if (((int)o & (int)page.SupportedOrientations) == 0) throw new ArgumentException($"{page.GetType().Name} does not turn {w[1]}");
-                    return () => page.OnOrientationChanged(new OrientationChangedEventArgs(o));
+                    var orientation = Enum.Parse<PageOrientation>(words[1], true);
+                    if (((int)orientation & (int)page.SupportedOrientations) == 0) throw new ArgumentException($"{page.GetType().Name} does not turn {words[1]}");
+                    return () => page.OnOrientationChanged(new OrientationChangedEventArgs(orientation));
                 case "quit":
                     return Close;
             }
-            throw new ArgumentException("unknown command " + w[0]);
+            throw new ArgumentException("unknown command " + words[0]);
         }
 
         static double Number(string s) => double.Parse(s, CultureInfo.InvariantCulture);
